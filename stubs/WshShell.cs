@@ -29,6 +29,12 @@ namespace IWshRuntimeLibrary
         public string TargetPath { get; set; }
         public string WorkingDirectory { get; set; }
 
+        // The places of the shell's members that the launcher leaves out.
+        void IWshShortcut._VtblGap1_1() { }
+        void IWshShortcut._VtblGap2_5() { }
+        void IWshShortcut._VtblGap3_2() { }
+        void IWshShortcut._VtblGap4_1() { }
+
         public void Save()
         {
             File.WriteAllLines(fullName, new[] { TargetPath, Arguments, WorkingDirectory, Description });

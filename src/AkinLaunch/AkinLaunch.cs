@@ -542,9 +542,9 @@ namespace AkinLaunch
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
-                // One specific error code selects the not-found text; any other Win32 error
-                // selects the file-association text.
-                if (ex.ErrorCode == -2147467259)
+                // The Win32 error ERROR_FILE_NOT_FOUND (2) selects the not-found text; any other
+                // Win32 error selects the file-association text.
+                if (ex.NativeErrorCode == 2)
                 {
                     errorMsg = "The file was not found. Has it been moved or deleted?";
                 }

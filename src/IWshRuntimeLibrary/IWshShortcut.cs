@@ -1,7 +1,7 @@
 /*
  * Declares a COM interface for the Windows Script Host shortcut object that lists only the members
- * the launcher sets, so shortcuts can be created by casting the result of CreateShortcut instead
- * of referencing a full interop assembly.
+ * the launcher sets, with placeholders that keep the slots of the others, so shortcuts can be
+ * created by casting the result of CreateShortcut instead of referencing a full interop assembly.
  */
 namespace IWshRuntimeLibrary
 {
@@ -16,6 +16,12 @@ namespace IWshRuntimeLibrary
     [ComImport()]
     public interface IWshShortcut
     {
+        /// <summary>
+        /// Each _VtblGapN_C member holds the place of C vtable slots of the members left out
+        /// here (this one FullName), so every listed member calls its own COM method.
+        /// </summary>
+        void _VtblGap1_1();
+
         /// <summary>
         /// Each dispatch id has to match the one the COM object exposes, and the strings are
         /// marshalled as BSTRs in both directions.
@@ -44,6 +50,9 @@ namespace IWshRuntimeLibrary
             set;
         }
 
+        // Hotkey, IconLocation and RelativePath.
+        void _VtblGap2_5();
+
         [DispId(1005)]
         string TargetPath
         {
@@ -56,6 +65,9 @@ namespace IWshRuntimeLibrary
             set;
         }
 
+        // WindowStyle.
+        void _VtblGap3_2();
+
         [DispId(1007)]
         string WorkingDirectory
         {
@@ -67,6 +79,9 @@ namespace IWshRuntimeLibrary
             [param: MarshalAs(UnmanagedType.BStr)]
             set;
         }
+
+        // Load.
+        void _VtblGap4_1();
 
         /// <summary>
         /// The property setters only change the object in memory, and nothing is written to the
