@@ -39,7 +39,7 @@ namespace AkinLaunch
             if (!string.IsNullOrEmpty(customMessage))
             {
                 // Local time, a tab, then the message.
-                var message = DateTime.Now.ToString() + @"	" + customMessage;
+                var message = DateTime.Now.ToString() + "\t" + customMessage;
                 TraceLog.Add(message);
                 if (writeNow)
                 {
@@ -555,7 +555,7 @@ namespace AkinLaunch
             }
             catch (Exception ex)
             {
-                errorMsg = "An error occured and process " + processNameOrFilePath + " could not be opened. " + ex.Message + " " + ex.StackTrace.ToString();
+                errorMsg = "An error occured and process " + processNameOrFilePath + " could not be opened. " + ex.Message + " " + ex.StackTrace;
             }
 
             return (!string.IsNullOrEmpty(errorMsg)) ? false : true;
