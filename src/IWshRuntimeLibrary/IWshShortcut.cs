@@ -87,7 +87,7 @@ namespace IWshRuntimeLibrary
         /// The property setters only change the object in memory, and nothing is written to the
         /// .lnk file until Save is called.
         /// </summary>
-        [DispId(0x7d1)]
+        [DispId(2001)]
         void Save();
     }
 }
