@@ -28,7 +28,7 @@ namespace AkinLaunch.Tests
         }
     }
 
-    public class JobTests
+    public class CommandLineTests
     {
         const string FirstRunArguments = "/AddToStartup /AppFirstTimeRun";
 
